@@ -3,6 +3,7 @@
 namespace DesignReview
 {
     using System;
+    using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Diagnostics;
     using System.IO;
@@ -36,6 +37,8 @@ namespace DesignReview
             Tuple.Create(X509ChainStatusFlags.OfflineRevocation, 1048576, "OfflineRevocation"),
             Tuple.Create(X509ChainStatusFlags.NoIssuanceChainPolicy, 2097152, "NoIssuanceChainPolicy"),
         };
+
+        private const string SignatureContentType = "application/vnd.openxmlformats-package.digital-signature";
 
         private X509Certificate2 packageCertificate;
         private X509Certificate2 signingCertificate;
@@ -426,9 +429,42 @@ namespace DesignReview
             return error;
         }
 
+        private int SignAllParts(Package package, IntPtr parentHwnd, bool resign)
+        {
+            if (signingCertificate == null)
+            {
+                int error;
+                SelectCertificate(out error, parentHwnd);
+                if (error != 0)
+                {
+                    return error;
+                }
+            }
+
+            PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
+            if (resign)
+            {
+                Trace.WriteLine("Removing existing signatures");
+                manager.RemoveAllSignatures();
+            }
+
+            List<Uri> parts = new List<Uri>();
+            foreach (PackagePart part in package.GetParts())
+            {
+                if (!PackUriHelper.IsRelationshipPartUri(part.Uri) && !part.ContentType.StartsWith(SignatureContentType, StringComparison.Ordinal))
+                {
+                    parts.Add(part.Uri);
+                }
+            }
+
+            Trace.WriteLine("Signing " + parts.Count + " parts");
+            manager.Sign(parts, signingCertificate);
+            return 0;
+        }
+
         private int ProcessValidationErrorFlag(X509ChainStatusFlags flags)
         {
-            int status = (int)flags;
+            int status = 0;
             foreach (Tuple<X509ChainStatusFlags, int, string> entry in ChainStatusBits)
             {
                 if ((flags & entry.Item1) == entry.Item1)

@@ -5,15 +5,21 @@ namespace DesignReview.Example
 
     public static class Program
     {
+        [STAThread]
         public static int Main(string[] args)
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: example sign FILE [resign] | verify FILE | show FILE");
+                Console.WriteLine("usage: example sign FILE [resign] | verify FILE | show FILE | ribbon FILE");
                 return 2;
             }
 
-            ManagedDigitalSignature signature = new ManagedDigitalSignature();
+            if (args[0] == "ribbon")
+            {
+                return RibbonWindow.Run(args[1]);
+            }
+
+            ManagedDigitalSignature signature = new DigitalSignaturesInterop().DigitalSignature;
             string file = args[1];
             switch (args[0])
             {

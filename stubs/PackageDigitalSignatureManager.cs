@@ -47,7 +47,7 @@ namespace System.IO.Packaging
             }
         }
 
-        public PackageDigitalSignature Sign(IEnumerable<Uri> parts, X509Certificate certificate)
+        public void Sign(IEnumerable<Uri> parts, X509Certificate certificate)
         {
             X509Certificate2 signer = new X509Certificate2(certificate);
             XElement signature = new XElement("Signature", new XElement("Certificate", Convert.ToBase64String(signer.RawData)));
@@ -58,12 +58,10 @@ namespace System.IO.Packaging
             byte[] value = signer.GetRSAPrivateKey().SignData(PackageDigitalSignature.SignedData(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             signature.Add(new XElement("SignatureValue", Convert.ToBase64String(value)));
             Uri partUri = PackUriHelper.CreatePartUri(new Uri("/package/services/digital-signature/xml-signature/" + Guid.NewGuid().ToString("N") + ".psdsxs", UriKind.Relative));
-            PackagePart signaturePart = package.CreatePart(partUri, SignatureContentType);
-            using (Stream stream = signaturePart.GetStream(FileMode.Create))
+            using (Stream stream = package.CreatePart(partUri, SignatureContentType).GetStream(FileMode.Create))
             {
                 signature.Save(stream);
             }
-            return new PackageDigitalSignature(package, signaturePart);
         }
 
         private List<PackagePart> SignatureParts()

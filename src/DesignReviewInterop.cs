@@ -81,7 +81,10 @@ namespace DesignReview
 
         public void SetViewer(IAdDwfViewer viewer)
         {
-            bridge.SetViewer(viewer);
+            if (bridge != null)
+            {
+                bridge.SetViewer(viewer);
+            }
         }
 
         public void EnableMenuItem(string id, bool enabled)

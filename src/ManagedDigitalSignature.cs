@@ -131,6 +131,7 @@ namespace DesignReview
                     {
                         Trace.WriteLine("Verify signature FAILED!");
                         signatureValid = false;
+                        break;
                     }
                     else
                     {
@@ -187,14 +188,14 @@ namespace DesignReview
                 return -4;
             }
 
-            int partCount = 0;
-            foreach (PackagePart part in package.GetParts())
-            {
-                partCount++;
-            }
-
             try
             {
+                int partCount = 0;
+                foreach (PackagePart part in package.GetParts())
+                {
+                    partCount++;
+                }
+
                 PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
                 Trace.WriteLine("Checking if signed");
                 if (!manager.IsSigned)

@@ -141,6 +141,10 @@ namespace DesignReview.Tests
             Assert.False(signature.HasValidSignature());
             Assert.Equal(-7, signature.GetCertificate(file));
             Assert.False(signature.HasValidSignature());
+
+            Assert.Equal(0, signature.SignPackage(file, IntPtr.Zero, false));
+            Assert.Equal(0, signature.ValidatePackageSignature(file));
+            Assert.False(signature.HasValidSignature());
         }
 
         [Fact]

@@ -182,8 +182,7 @@ namespace DesignReview
         {
             if (originalWindowProc != 0)
             {
-                IntPtr hwnd = hwndSource.Handle;
-                SetWindowLongW(hwnd, GWLP_WNDPROC, originalWindowProc);
+                SetWindowLongW(hwndSource.Handle, GWLP_WNDPROC, originalWindowProc);
                 originalWindowProc = 0;
                 hostWindow = IntPtr.Zero;
             }
